@@ -217,11 +217,8 @@ namespace Prog_9022РТ018.Model.Hardware
 
             if (res)
             {
-                // Проверяем бит ошибки
-                res = checkErrorBits();
-
-                // Проверяем подачу питания в ИППМ
-                res = checkPower(true, false);
+                // Проверяем бит ошибки и подачу питания в ИППМ
+                res = checkErrorBits() & checkPower(true, false);
             }
 
             return res;
@@ -363,11 +360,9 @@ namespace Prog_9022РТ018.Model.Hardware
             bool ok = writeSector();
             if (ok)
             {
-                // Each check overwrites the previous result, so only the power check decides the
-                // outcome. checkReplyIsOk also reads one more sector after the one writeSector
-                // already read.
-                ok = checkReplyIsOk();
-                ok = checkPower(true, udd == Udd.Ext);
+                // checkReplyIsOk reads one more sector after the one writeSector already read and
+                // checks the error flags and PowerEnable; the external supply is checked here.
+                ok = checkReplyIsOk() & checkPower(false, udd == Udd.Ext);
             }
 
             if (!ok)
