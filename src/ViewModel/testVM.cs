@@ -221,6 +221,7 @@ namespace Prog_9022РТ018.ViewModel
         /// <param name="msg">Текст сообщения</param>
         private void showErr(string msg)
         {
+            MessageBox.Show(msg);
         }
 
         /// <summary>
