@@ -50,7 +50,7 @@ namespace Prog_9022РТ018
         {
             // At most one window per view model type: a second request for the same type only
             // activates the existing window.
-            WindowContainer window = Application.Current.Windows.OfType<WindowContainer>().FirstOrDefault(x => x.Content?.GetType() == viewModel.GetType());
+            WindowContainer window = Application.Current.Windows.OfType<WindowContainer>().FirstOrDefault(x => x.DataContext?.GetType() == viewModel.GetType());
 
             if (window == null)
             {
@@ -114,7 +114,7 @@ namespace Prog_9022РТ018
 
         public void ShowDialog(progressVM viewModel)
         {
-            DialogContainer window = Application.Current.Windows.OfType<DialogContainer>().FirstOrDefault(x => x.Content?.GetType() == viewModel.GetType());
+            DialogContainer window = Application.Current.Windows.OfType<DialogContainer>().FirstOrDefault(x => (x.Content as Control)?.DataContext?.GetType() == viewModel.GetType());
 
             if (window == null && viewModel != null)
             {

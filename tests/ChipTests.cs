@@ -141,6 +141,15 @@ namespace Prog_9022РТ018.Tests
         }
 
         [Fact]
+        public void PowerOffReplyWithErrorFlag_Throws()
+        {
+            programmator.PowerON(Udd.Int, Udd_Ext._L);
+            Sector.ErrorFlag = true;
+            Assert.Throws<ProgrammatorException>(() => programmator.PowerOFF());
+            Assert.Equal(new object[] { Errors.data_transfer }, errors);
+        }
+
+        [Fact]
         public async Task NotConnected_ThrowsOnUsbWrite()
         {
             Sector.Connected = false;

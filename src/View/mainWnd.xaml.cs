@@ -22,6 +22,7 @@ namespace Prog_9022РТ018.View
     {
         protected override void OnItemsChanged(NotifyCollectionChangedEventArgs e)
         {
+            base.OnItemsChanged(e);
             // Deferred through the dispatcher so the new items exist in the view before scrolling.
             Dispatcher.BeginInvoke((System.Action)delegate
             {
@@ -38,8 +39,6 @@ namespace Prog_9022РТ018.View
                 }
 
                 if (count > 0) ScrollIntoView(e.NewItems[count - 1]);
-
-                base.OnItemsChanged(e);
             });
         }
     }

@@ -27,8 +27,8 @@ namespace Prog_9022РТ018.ViewModel
                 (
                     () =>
                     {
-                        // Needs a selected item; with none, Selected is null and this throws.
-                        System.Windows.Clipboard.SetText(Selected.Text);
+                        // With no selected item there is nothing to copy.
+                        if (Selected != null) System.Windows.Clipboard.SetText(Selected.Text);
                     }
                 )
             );
@@ -40,9 +40,12 @@ namespace Prog_9022РТ018.ViewModel
                     {
                         // Each message goes on its own line, ending with a trailing newline.
                         StringBuilder sb = new StringBuilder();
-                        foreach (var item in Messages)
+                        lock (lockObj)
                         {
-                            sb.AppendLine(item.Text);
+                            foreach (var item in Messages)
+                            {
+                                sb.AppendLine(item.Text);
+                            }
                         }
                         System.Windows.Clipboard.SetText(sb.ToString());
                     }
@@ -52,7 +55,7 @@ namespace Prog_9022РТ018.ViewModel
             (
                 new Action
                 (
-                    () => Messages.Clear()
+                    () => { lock (lockObj) Messages.Clear(); }
                 )
             );
             Messages = new ObservableCollection<logItem>();
@@ -101,7 +104,7 @@ namespace Prog_9022РТ018.ViewModel
 
         private void print(string text, direction dir, type typ)
         {
-            Messages.Add(new logItem(text, dir, typ));
+            lock (lockObj) Messages.Add(new logItem(text, dir, typ));
         }
     }
 }

@@ -89,8 +89,7 @@ namespace Prog_9022РТ018.ViewModel
         private bool getFileData(ref ulong[] filedata, Bitness bitness, string path)
         {
             // Same conversion as on the test screen. Words not covered by the file stay zero. A
-            // file longer than the chip's capacity throws IndexOutOfRangeException, which is not
-            // caught.
+            // file longer than the chip's capacity is not loaded.
             filedata = new ulong[chip.MaxWordsNumber];
 
             byte[] rdbytes = null;
@@ -103,6 +102,7 @@ namespace Prog_9022РТ018.ViewModel
                 return false;
             }
             int b = (int)bitness;   // Разрядность считываемых байт.
+            if (rdbytes.Length > filedata.Length * b) return false;
             int iw = 0;
             for (int i = 0; i < rdbytes.Length; i++)
             {
@@ -234,9 +234,8 @@ namespace Prog_9022РТ018.ViewModel
             ulong[] buffer = null;
             try
             {
-                // A ProgrammatorException or EmptySlotException is logged without returning. The
-                // buffer then stays null, so the save dialog is skipped. Any other exception
-                // propagates out of this async void method.
+                // A failure other than a cancel is logged without returning. The buffer then stays
+                // null, so the save dialog is skipped.
                 buffer = await chip.ReadAsync(progress.Total);
             }
             catch (OperationCanceledException e)
@@ -249,6 +248,10 @@ namespace Prog_9022РТ018.ViewModel
                 log.Error = $"{e.Message}";
             }
             catch (EmptySlotException e)
+            {
+                log.Error = $"{e.Message}";
+            }
+            catch (Exception e)
             {
                 log.Error = $"{e.Message}";
             }

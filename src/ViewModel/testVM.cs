@@ -234,8 +234,7 @@ namespace Prog_9022РТ018.ViewModel
         private bool getFileData(ref ulong[] filedata, Model.Chip.Bitness bitness, string path)
         {
             // The buffer always has MaxWordsNumber entries, so a short file leaves the tail words
-            // zero. A file longer than that throws IndexOutOfRangeException, which this method
-            // does not catch.
+            // zero. A file longer than that is not loaded.
             filedata = new ulong[chip.MaxWordsNumber];
 
             byte[] rdbytes = null;
@@ -248,6 +247,7 @@ namespace Prog_9022РТ018.ViewModel
                 return false;
             }
             int b = (int)bitness;   // Разрядность считываемых байт.
+            if (rdbytes.Length > filedata.Length * b) return false;
             int iw = 0;
             for (int i = 0; i < rdbytes.Length; i++)
             {
@@ -387,9 +387,13 @@ namespace Prog_9022РТ018.ViewModel
             try
             {
                 // Заполняем буфер из файла и верифицируем
-                getFileData(ref WrData, Model.Chip.Bitness._40, "data.bin");
-                await chip.VerifyAsync(WrData, verificator, progress.Total);
-                res = passed;
+                if (getFileData(ref WrData, Model.Chip.Bitness._40, "data.bin"))
+                {
+                    await chip.VerifyAsync(WrData, verificator, progress.Total);
+                    res = passed;
+                }
+                else
+                    showErr("Не удалось загрузить файл.");
             }
             catch (Exception e)
             {

@@ -200,8 +200,9 @@ namespace Prog_9022РТ018.Model.Hardware
         /// <summary>
         /// Чтение и проверка ответа на команду
         /// </summary>
+        /// <param name="ucc">Проверять подачу питания в ИППМ</param>
         /// <returns>true - ошибок нет</returns>
-        private bool checkReplyIsOk()
+        private bool checkReplyIsOk(bool ucc = true)
         {
             bool res = true;
 
@@ -218,7 +219,7 @@ namespace Prog_9022РТ018.Model.Hardware
             if (res)
             {
                 // Проверяем бит ошибки и подачу питания в ИППМ
-                res = checkErrorBits() & checkPower(true, false);
+                res = checkErrorBits() & checkPower(ucc, false);
             }
 
             return res;
@@ -328,13 +329,13 @@ namespace Prog_9022РТ018.Model.Hardware
         public void PowerOFF()
         {
             setCommand(Commands.power_off);
-            // Power-off checks only the error flags and not the power bits, because power is
-            // expected to be gone after this command.
+            // Power-off reads its reply and checks only the error flags and not the power bits,
+            // because power is expected to be gone after this command.
             bool ok = sector.WriteSector(txBuf);
             if (ok)
             {
                 cmdCounter++;
-                ok = checkErrorBits();
+                ok = checkReplyIsOk(false);
             }
             else
             {
