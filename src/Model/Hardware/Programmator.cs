@@ -149,7 +149,7 @@ namespace Prog_9022РТ018.Model.Hardware
             // D0
             if ((rxBuf[35] & 0x1) == 0)
             {
-            onError?.Invoke(this, Errors.usb_fail);
+                onError?.Invoke(this, Errors.usb_fail);
                 res = false;
             }
 
@@ -158,14 +158,14 @@ namespace Prog_9022РТ018.Model.Hardware
             // D7 - UCC_Error
             if ((byte36 & 0x80) != 0)
             {
-            onError?.Invoke(this, Errors.last_cmd);
+                onError?.Invoke(this, Errors.last_cmd);
                 res = false;
             }
 
             // D6 - Comm_Error
             if ((byte36 & 0x40) != 0)
             {
-            onError?.Invoke(this, Errors.data_transfer);
+                onError?.Invoke(this, Errors.data_transfer);
                 res = false;
             }
 
@@ -185,7 +185,7 @@ namespace Prog_9022РТ018.Model.Hardware
 
             if (ucc && ((byte36 & 0x1) == 0))
             {
-            onError?.Invoke(this, Errors.no_ucc);
+                onError?.Invoke(this, Errors.no_ucc);
                 res = false;
             }
 
@@ -268,29 +268,20 @@ namespace Prog_9022РТ018.Model.Hardware
 
             for (int i = 0; i < res.Length; ++i)
             {
-                byte W1 = rd[i * word_len + 0];
-                byte W2 = rd[i * word_len + 1];
-                byte W3 = rd[i * word_len + 2];
-                byte W4 = rd[i * word_len + 3];
-                byte W5 = rd[i * word_len + 4];
-                byte W6 = rd[i * word_len + 5];
-
                 // Сборка 48-битного слова
-                ulong W1s = ((ulong)W1 << 40);
-                ulong W2s = ((ulong)W2 << 32);
-                ulong W3s = ((ulong)W3 << 24);
-                ulong W4s = ((ulong)W4 << 16);
-                ulong W5s = ((ulong)W5 << 8);
-                ulong W6s = (ulong)W6;
-
-                res[i] = 0 | W1s | W2s | W3s | W4s | W5s | W6s;
+                res[i] = ((ulong)rd[i * word_len + 0] << 40)
+                    | ((ulong)rd[i * word_len + 1] << 32)
+                    | ((ulong)rd[i * word_len + 2] << 24)
+                    | ((ulong)rd[i * word_len + 3] << 16)
+                    | ((ulong)rd[i * word_len + 4] << 8)
+                    | rd[i * word_len + 5];
             }
             return res;
         }
         private byte[] getBytes(ulong[] wr)
         {
             // 768 KiB = 2048 ops x 64 words x 6 bytes, the exact span the Write loop sends.
-            int MAX_LEN = 768 * 1024;
+            int MAX_LEN = op_num * words_per_op * word_len;
             // LEN * WORD_LEN <= MAX_LEN
             if (MAX_LEN < wr.Length * word_len)
                 throw new ArgumentException("Неверный объем данных для записи.");
@@ -300,11 +291,11 @@ namespace Prog_9022РТ018.Model.Hardware
 
             for (int i = 0; i < wr.Length; ++i)
             {
-                res[i * word_len + 0] = (byte)((wr[i] >> 40));
-                res[i * word_len + 1] = (byte)((wr[i] >> 32));
-                res[i * word_len + 2] = (byte)((wr[i] >> 24));
-                res[i * word_len + 3] = (byte)((wr[i] >> 16));
-                res[i * word_len + 4] = (byte)((wr[i] >> 8));
+                res[i * word_len + 0] = (byte)(wr[i] >> 40);
+                res[i * word_len + 1] = (byte)(wr[i] >> 32);
+                res[i * word_len + 2] = (byte)(wr[i] >> 24);
+                res[i * word_len + 3] = (byte)(wr[i] >> 16);
+                res[i * word_len + 4] = (byte)(wr[i] >> 8);
                 // The lowest byte of each word is always sent as zero, whatever the input holds.
                 res[i * word_len + 5] = 0;
 
