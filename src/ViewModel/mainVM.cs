@@ -2,7 +2,6 @@ using Prog_9022РТ018.Model.Chip;
 using Prog_9022РТ018.Model.Chip.Verification;
 using Prog_9022РТ018.Model.Hardware;
 using System;
-using static Prog_9022РТ018.Model.Hardware.IProgrammator;
 
 namespace Prog_9022РТ018.ViewModel
 {
@@ -155,8 +154,7 @@ namespace Prog_9022РТ018.ViewModel
             if (ws.OpenDialog(ref bitnessnum, ref path))
             {
                 // The dialog reports 1 for the 32-bit format. Any other value is taken as 40-bit.
-                // 4 and 5 are the byte counts behind Bitness.
-                bitness = (Bitness)(bitnessnum == 1 ? 4 : 5);
+                bitness = bitnessnum == 1 ? Bitness._32 : Bitness._40;
                 if (getFileData(ref data, bitness, path))
                 {
                     log.Done = $"Файл загружен {path}";
@@ -240,20 +238,20 @@ namespace Prog_9022РТ018.ViewModel
             }
             catch (OperationCanceledException e)
             {
-                log.Error = $"{e.Message}";
+                log.Error = e.Message;
                 return;
             }
             catch (ProgrammatorException e)
             {
-                log.Error = $"{e.Message}";
+                log.Error = e.Message;
             }
             catch (EmptySlotException e)
             {
-                log.Error = $"{e.Message}";
+                log.Error = e.Message;
             }
             catch (Exception e)
             {
-                log.Error = $"{e.Message}";
+                log.Error = e.Message;
             }
             finally
             {
@@ -268,7 +266,7 @@ namespace Prog_9022РТ018.ViewModel
                 string path = String.Empty;  // Выбранный путь для сохранения
                 if (ws.SaveDialog(ref bitnessnum, ref path))
                 {
-                    Bitness bitness = (Bitness)(bitnessnum == 1 ? 4 : 5);
+                    Bitness bitness = bitnessnum == 1 ? Bitness._32 : Bitness._40;
 
                     if (saveFile(buffer, bitness, path))
                         log.Done = $"Файл сохранен {path}";
@@ -294,7 +292,7 @@ namespace Prog_9022РТ018.ViewModel
             // Читаем файл...
             if (ws.OpenDialog(ref bitnessnum, ref path))
             {
-                bitness = (Bitness)(bitnessnum == 1 ? 4 : 5);
+                bitness = bitnessnum == 1 ? Bitness._32 : Bitness._40;
                 if (getFileData(ref wrdata, bitness, path))
                 {
                     log.Done = $"Файл загружен {path}";
@@ -394,7 +392,7 @@ namespace Prog_9022РТ018.ViewModel
         /// <summary>
         /// Вывод сообщения об ошибке
         /// </summary>
-        private void Programmator_onError(object e, object arg)
+        private void Programmator_onError(object sender, object arg)
         {
             // The argument is an Errors value, and only its number is logged.
             log.Error = "Ошибка " + (int)arg;

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using static Prog_9022РТ018.Model.Hardware.IProgrammator;
 
 namespace Prog_9022РТ018.ViewModel
 {
