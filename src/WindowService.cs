@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Controls;
-using Prog_9022РТ018.Model.Chip;
 using Prog_9022РТ018.ViewModel;
 using Prog_9022РТ018.View;
 using System.ComponentModel;
@@ -60,7 +59,7 @@ namespace Prog_9022РТ018
                 }
                 if (viewModel is testVM)
                 {
-                    window = new WindowContainer { Content = new testWnd { } };
+                    window = new WindowContainer { Content = new testWnd() };
                 }
                 
                 // Only main and test view models get a window; any other type leaves window null
@@ -120,7 +119,7 @@ namespace Prog_9022РТ018
             {
                 Control ctr_wnd = new progressWnd();
                 ctr_wnd.DataContext = viewModel;
-                ((progressVM)ctr_wnd.DataContext).closeAction += new Action(() => window.Close());
+                viewModel.closeAction += () => window.Close();
                 window = new DialogContainer { Content = ctr_wnd };
             }
 
@@ -146,7 +145,7 @@ namespace Prog_9022РТ018
             {
                 Control ctr_wnd = new confirmationWnd();
                 ctr_wnd.DataContext = viewModel;
-                ((confirmationVM)ctr_wnd.DataContext).closeAction += new Action(() => window.Close());
+                viewModel.closeAction += () => window.Close();
                 window = new DialogContainer { Content = ctr_wnd };
             }
 

@@ -16,25 +16,19 @@ namespace Prog_9022РТ018.ViewModel
             // dialog.
             yesCommand = new ButtonClickCommand
             (
-                new Action
-                (
-                    () =>
-                    {
-                        onYes?.Invoke();
-                        closeAction?.Invoke();
-                    }
-                )
+                () =>
+                {
+                    onYes?.Invoke();
+                    closeAction?.Invoke();
+                }
             );
             noCommand = new ButtonClickCommand
             (
-                new Action
-                (
-                    () =>
-                    {
-                        onNo?.Invoke();
-                        closeAction?.Invoke();
-                    }
-                )
+                () =>
+                {
+                    onNo?.Invoke();
+                    closeAction?.Invoke();
+                }
             );
         }
 

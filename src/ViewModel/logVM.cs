@@ -1,11 +1,7 @@
 using System.Collections.ObjectModel;
 using System;
-using System.Collections.Generic;
 using System.Text;
-using System.Diagnostics;
-using System.IO.Ports;
 using System.Windows.Input;
-using System.Windows.Threading;
 using Prog_9022РТ018.Model.Chip;
 
 namespace Prog_9022РТ018.ViewModel
@@ -23,44 +19,35 @@ namespace Prog_9022РТ018.ViewModel
         {
             copyCommand = new MenuCommand
             (
-                new Action
-                (
-                    () =>
-                    {
-                        // With no selected item there is nothing to copy.
-                        if (Selected != null) System.Windows.Clipboard.SetText(Selected.Text);
-                    }
-                )
+                () =>
+                {
+                    // With no selected item there is nothing to copy.
+                    if (Selected != null) System.Windows.Clipboard.SetText(Selected.Text);
+                }
             );
             copyAllCommand = new MenuCommand
             (
-                new Action
-                (
-                    () =>
+                () =>
+                {
+                    // Each message goes on its own line, ending with a trailing newline.
+                    StringBuilder sb = new StringBuilder();
+                    lock (lockObj)
                     {
-                        // Each message goes on its own line, ending with a trailing newline.
-                        StringBuilder sb = new StringBuilder();
-                        lock (lockObj)
+                        foreach (var item in Messages)
                         {
-                            foreach (var item in Messages)
-                            {
-                                sb.AppendLine(item.Text);
-                            }
+                            sb.AppendLine(item.Text);
                         }
-                        System.Windows.Clipboard.SetText(sb.ToString());
                     }
-                )
+                    System.Windows.Clipboard.SetText(sb.ToString());
+                }
             );
             clearCommand = new MenuCommand
             (
-                new Action
-                (
-                    () => { lock (lockObj) Messages.Clear(); }
-                )
+                () => { lock (lockObj) Messages.Clear(); }
             );
             Messages = new ObservableCollection<logItem>();
             // Lets worker threads add messages while the view enumerates them under the same lock.
-            System.Windows.Data.BindingOperations.EnableCollectionSynchronization((System.Collections.IEnumerable)Messages, lockObj);
+            System.Windows.Data.BindingOperations.EnableCollectionSynchronization(Messages, lockObj);
         }
 
         public ObservableCollection<logItem> Messages

@@ -24,17 +24,11 @@ namespace Prog_9022РТ018.ViewModel
             ((Progress<object>)Sub).ProgressChanged += SubChanged;
             closeCmd = new ParametrizedCommand
             (
-                new Action<object>
-                (
-                    o => closeAction?.Invoke()
-                )
+                o => closeAction?.Invoke()
             );
             cancelCmd = new ButtonClickCommand
             (
-                new Action
-                (
-                    () => onCancel?.Invoke()
-                )
+                () => onCancel?.Invoke()
             );
             Progress = 0;
             SubProgress = 0;
