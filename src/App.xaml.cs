@@ -8,7 +8,7 @@ namespace Prog_9022РТ018
     public partial class App : Application
     {
         private WindowService ws = WindowService.getInstance();
-        private BaseVM wm;
+        private BaseVM vm;
         /// <summary>
         /// Kept in a static field so the mutex is not collected and stays held for the process
         /// lifetime.
@@ -23,13 +23,13 @@ namespace Prog_9022РТ018
             // Starting with the -test argument opens the test window instead of the main one.
             if (e.Args.Contains("-test"))
             {
-                wm = new testVM();
+                vm = new testVM();
             }
             else
             {
-                wm = new mainVM();
+                vm = new mainVM();
             }
-            ws.ShowWindow(wm);
+            ws.ShowWindow(vm);
             base.OnStartup(e);
         }
 

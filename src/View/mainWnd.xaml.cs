@@ -1,6 +1,5 @@
 using System.Collections.Specialized;
 using System.Windows.Controls;
-using System.Windows.Threading;
 
 namespace Prog_9022РТ018.View
 {
